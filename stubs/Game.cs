@@ -96,6 +96,7 @@ public sealed class Player : Humanoid
     static readonly List<Player> s_players = new List<Player>();
     static long nextID = 1000;
     public Transform m_eye;
+    public string m_attachAnimation = "";
     public bool m_dead, m_teleporting;
     public readonly List<string> m_messages = new List<string>();
     public readonly Inventory m_inventory = new Inventory("Inventory", 8, 4);
@@ -145,6 +146,7 @@ public sealed class Player : Humanoid
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos)
     {
         m_attachPoint = attachPoint;
+        m_attachAnimation = attachAnimation;
         m_detachOffset = detachOffset;
         LateUpdate();
     }
