@@ -74,10 +74,11 @@ namespace CoreGyro.Tests
             Assert.True(Vector3.Distance(gyro.transform.TransformPoint(new Vector3(-1.65f, 0.25f, 0f)), passenger.transform.position) < 0.05f);
             Player.m_localPlayer = player;
             Board(player, 0);
-            Host.Hold(KeyCode.LeftShift, 0.1f);
+            Host.Hold(KeyCode.LeftShift, 0.3f);
             Host.Hold(KeyCode.E, 2f);
             Assert.True(player.IsAttached());
-            Host.Hold(KeyCode.LeftControl, 0.3f);
+            Host.Hold(KeyCode.LeftControl, 0.5f);
+            Host.Hold(KeyCode.Mouse1, 1f);
             Host.Hold(KeyCode.E, 1.6f);
             Assert.False(player.IsAttached());
             Assert.True(Vector3.Distance(gyro.transform.TransformPoint(new Vector3(1.65f, 0.25f, 0.52f)), player.transform.position) < 0.05f);
