@@ -30,7 +30,6 @@ namespace UnityEngine
             else if (o is Component c && !(c is Transform)) c.gameObject.RemoveComponent(c);
             else o.destroyed = true;
         }
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var copy = Engine.Clone(original, null, position, rotation, true);
@@ -48,7 +47,6 @@ namespace UnityEngine
         public int layer;
         public GameObject(string name = "GameObject") { this.name = name; components.Add(new Transform { gameObject = this }); }
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { active = value; Engine.Wake(this); }
@@ -99,9 +97,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public new string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 

@@ -98,7 +98,6 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         float[] samples;
-        public int samples_count => samples.Length;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = new float[lengthSamples * channels] };
         public bool SetData(float[] data, int offsetSamples)

@@ -55,7 +55,6 @@ namespace UnityEngine
             float n = Dot(normal, normal);
             return n < 1e-12f ? v : v - normal * (Dot(v, normal) / n);
         }
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Vector4

@@ -26,8 +26,8 @@ namespace UnityEngine
         public PhysicsMaterial(string name) { this.name = name; }
     }
 
-    public class Joint : Component { public Rigidbody connectedBody; }
-    public sealed class LODGroup : Component { public float size = 1f; }
+    public class Joint : Component { }
+    public sealed class LODGroup : Component { }
 
     public sealed class Rigidbody : Component
     {

@@ -99,7 +99,7 @@ public sealed class Player : Humanoid
     public string m_attachAnimation = "";
     public bool m_dead, m_teleporting;
     public readonly List<string> m_messages = new List<string>();
-    public readonly Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    readonly Inventory m_inventory = new Inventory(8, 4);
     long m_playerID;
     Transform m_attachPoint;
     Vector3 m_detachOffset;
@@ -211,9 +211,8 @@ public sealed class ItemDrop : MonoBehaviour
 public sealed class Inventory
 {
     readonly int m_width, m_height;
-    public readonly string m_name;
     public readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
+    public Inventory(int width, int height) { m_width = width; m_height = height; }
     /// <summary>Stacks onto stacks of the same item, then fills free slots; refuses what does not fit.</summary>
     public bool AddItem(ItemDrop prefab, int amount)
     {
@@ -318,9 +317,10 @@ public sealed class PrivateArea : MonoBehaviour
         m_allAreas.All(area => !area || !(wardCheck || area.IsEnabled()) || !area.IsInside(point, radius) || area.HaveLocalAccess());
 }
 
-public sealed class EffectList { public GameObject[] m_effectPrefabs = new GameObject[0]; }
-public sealed class DropTable { public List<GameObject> m_drops = new List<GameObject>(); }
-public sealed class Vagon : MonoBehaviour { public float m_breakForce = 10000f; }
+public sealed class EffectList { }
+public sealed class DropTable { }
+/// <summary>The cart's own script.</summary>
+public sealed class Vagon : MonoBehaviour { }
 public sealed class Chair : MonoBehaviour { public Transform m_attachPoint; public string m_attachAnimation = "attach_chair"; }
 
 public sealed class Container : MonoBehaviour, Hoverable, Interactable
@@ -337,7 +337,7 @@ public sealed class Container : MonoBehaviour, Hoverable, Interactable
     public bool m_checkGuardStone, m_autoDestroyEmpty;
     public PrivacySetting m_privacy = PrivacySetting.Private;
     Inventory m_inventory;
-    void Awake() => m_inventory = new Inventory(m_name, m_width, m_height);
+    void Awake() => m_inventory = new Inventory(m_width, m_height);
     void OnDestroy() { if (InventoryGui.m_currentContainer == this) InventoryGui.m_currentContainer = null; }
     public Inventory GetInventory() => m_inventory;
     /// <summary>Opens the inventory, where the wards let the player in.</summary>
@@ -417,7 +417,7 @@ public static class ZInput
     static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode>
     {
         ["Use"] = KeyCode.E, ["Hide"] = KeyCode.R, ["Block"] = KeyCode.Mouse1, ["AutoRun"] = KeyCode.Q,
-        ["ToggleWalk"] = KeyCode.C, ["AutoPickup"] = KeyCode.V, ["Jump"] = KeyCode.Space, ["Attack"] = KeyCode.Mouse0,
+        ["ToggleWalk"] = KeyCode.C, ["AutoPickup"] = KeyCode.V,
     };
     static float scroll;
     static int scrollFrame = -1;
