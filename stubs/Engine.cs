@@ -30,11 +30,8 @@ namespace UnityEngine
             else if (o is Component c && !(c is Transform)) c.gameObject.RemoveComponent(c);
             else o.destroyed = true;
         }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var copy = Engine.Clone(original, null, position, rotation, true);
-            return copy as T;
-        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            Engine.Clone(original, null, position, rotation, true) as T;
         /// <summary>Copies under a parent, as the engine does before the copy can wake.</summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Object =>
             Engine.Clone(original, parent, Vector3.zero, Quaternion.identity, false) as T;
