@@ -240,7 +240,6 @@ namespace UnityEngine
             Names[15] = "static_solid"; Names[21] = "WaterVolume";
         }
         public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int value) => new LayerMask { value = value };
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
         public static int GetMask(params string[] names)

@@ -39,7 +39,7 @@ namespace UnityEngine
         public Vector3 centerOfMass, linearVelocity, angularVelocity;
         Vector3 force, acceleration, velocityChange, angularChange;
         bool sleeping;
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Quaternion rotation => transform.rotation;
         Vector3 WorldCenterOfMass => transform.TransformPoint(centerOfMass);
         float Inertia => Math.Max(0.001f, mass);
         public void WakeUp() => sleeping = false;
