@@ -66,9 +66,11 @@ namespace CoreGyro.Tests
             var passenger = Second(new Vector3(0f, 0f, -1f));
             Player.m_localPlayer = passenger;
             Board(passenger, 1);
-            Host.Hold(KeyCode.E, 1.4f);
+            Input.Press(KeyCode.E);
+            Engine.Run(1.4f);
             Assert.True(passenger.IsAttached());
-            Host.Hold(KeyCode.E, 0.2f);
+            Engine.Run(0.2f);
+            Input.Release(KeyCode.E);
             Assert.False(passenger.IsAttached());
             Assert.Equal(0L, Controller.Occupant(1));
             Assert.True(Vector3.Distance(gyro.transform.TransformPoint(new Vector3(-1.65f, 0.25f, 0f)), passenger.transform.position) < 0.05f);
@@ -175,7 +177,6 @@ namespace CoreGyro.Tests
             // The other peer flew it meanwhile and shared its state.
             var point = gyro.transform.position + new Vector3(3f, 0f, 0f);
             State.Set("cg_power_v2", 0.9f);
-            State.Set("cg_pitch_v2", 7f);
             State.Set("cg_hover_v1", true);
             State.Set("cg_hover_point_v1", point);
             State.Set("cg_hover_lock_v1", true);

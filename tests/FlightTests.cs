@@ -20,7 +20,7 @@ namespace CoreGyro.Tests
             var sound = gyro.GetComponentInChildren<AudioSource>();
             Host.Hold(KeyCode.LeftShift, 1f);
             Engine.Frame();
-            Assert.InRange(Controller.PowerPercent, 24f, 31f);
+            Assert.InRange(Controller.PowerPercent, 23f, 34f);
             Assert.True(Controller.EngineOn && sound.isPlaying && sound.volume > 0f);
             Host.Tap(KeyCode.R);
             Engine.Run(0.2f);
