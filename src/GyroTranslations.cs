@@ -21,7 +21,7 @@ public sealed partial class GyroPlugin
             { "cg_grip", "Hold the mast" },
             { "cg_full", "That seat is not available." },
             { "cg_nopower", "No power: start the engine to use the survey light." },
-            { "cg_land", "Land, stop and switch the engine off, then hold E to exit." },
+            { "cg_land", "Land and come to a stop, then hold E to exit." },
         });
     }
 }

@@ -99,7 +99,7 @@ namespace CoreGyro.Tests
             Assert.True(Controller.DisplaySpeed > 1f);
             Host.Hold(KeyCode.E, 4f);
             Assert.True(player.IsAttached());
-            Assert.Equal(2, player.m_messages.Count(m => m == "Land, stop and switch the engine off, then hold E to exit."));
+            Assert.Equal(2, player.m_messages.Count(m => m == "Land and come to a stop, then hold E to exit."));
         }
 
         [Fact]
