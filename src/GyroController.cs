@@ -225,11 +225,11 @@ namespace CoreGyro
             if(hover&&rotorReady){float localVertical=validInput?verticalCommand:0f;Vector3 p=transform.position;if(!airbrake){if(!hoverLocked){body.AddForce(Vector3.ClampMagnitude(-horizontal*3f,cfg.Braking.Value),ForceMode.Acceleration);hoverPoint.x=p.x;hoverPoint.z=p.z;if(horizontal.magnitude<.2f)hoverLocked=true;}else{Vector3 drift=Vector3.ProjectOnPlane(hoverPoint-p,Vector3.up);Vector3 hold=new Vector3(FlightRules.HoverHorizontal(drift.x,horizontal.x),0f,FlightRules.HoverHorizontal(drift.z,horizontal.z));body.AddForce(Vector3.ClampMagnitude(hold,6f),ForceMode.Acceleration);}}
                 // The hold height tracks the craft while the vertical axis is held and for one
                 // more step after release, so the craft settles where the pilot let go. The height
-                // is capped at 500.
+                // is capped at 500, and above 500 the craft only holds or descends.
                 if(Mathf.Abs(localVertical)>.1f||Mathf.Abs(lastVertical)>.1f)hoverPoint.y=p.y;lastVertical=localVertical;hoverPoint.y=Mathf.Min(500f,hoverPoint.y);
                 // Below half throttle, hover cannot climb faster than powered flight would allow
                 // at level pitch, and the hold height follows the craft.
-                float hoverVertical=FlightRules.HoverVertical(hoverPoint.y-p.y,localVertical,cfg.HoverRate.Value);if(power<.5f){hoverVertical=Mathf.Min(hoverVertical,FlightRules.PoweredVertical(power,0f,0f,cfg.ClimbRate.Value,cfg.DescentRate.Value));hoverPoint.y=p.y;}
+                float hoverVertical=FlightRules.HoverVertical(hoverPoint.y-p.y,localVertical,cfg.HoverRate.Value);if(p.y>500f)hoverVertical=Mathf.Min(0f,hoverVertical);if(power<.5f){hoverVertical=Mathf.Min(hoverVertical,FlightRules.PoweredVertical(power,0f,0f,cfg.ClimbRate.Value,cfg.DescentRate.Value));hoverPoint.y=p.y;}
                 // Weight support is skipped when the craft rests on water or sits less than 0.1 m
                 // above the surface, unless it is commanded to climb. In that case the hold height
                 // follows the craft, so it does not keep pushing into the ground.

@@ -77,6 +77,10 @@ namespace CoreGyro.Tests
             Engine.Run(10f);
             Assert.InRange(gyro.transform.position.y, 499f, 504f);
             Assert.True(gyro.GetComponent<Rigidbody>().linearVelocity.y < 0.5f);
+            Host.Tap(KeyCode.V);
+            Host.Hold(KeyCode.Space, 5f);
+            Assert.True(Controller.HoverOn);
+            Assert.InRange(gyro.transform.position.y, 499f, 504f);
         }
 
         [Fact]
