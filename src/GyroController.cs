@@ -202,7 +202,7 @@ namespace CoreGyro
             // hover point instead of local leftovers. The crew leases are renewed and input
             // tracking is reset. Without this, the sweep could evict the crew straight away, or a
             // stale sequence number could reject the new pilot's input.
-            if(!Valid||!body)return;if(!view.IsOwner()){if(parked)SetParking(false);wasOwner=false;return;}if(!wasOwner){power=Mathf.Clamp01(view.GetZDO().GetFloat(PowerKey));pitchAngle=view.GetZDO().GetFloat(PitchKey);hoverPoint=view.GetZDO().GetVec3("cg_hover_point_v1",transform.position);hoverLocked=view.GetZDO().GetBool("cg_hover_lock_v1");wasOwner=true;body.constraints=RigidbodyConstraints.None;body.WakeUp();rotorSpin=EngineOn?1:0;heading=body.rotation.eulerAngles.y;speed=view.GetZDO().GetFloat(SpeedKey);if(!FlightRules.Finite(speed))speed=0f;speed=Mathf.Clamp(speed,-1.388889f,GyroPlugin.Instance.ForwardLimit);lease[0]=lease[1]=Time.time;inputAt=0f;inputSequence=-1;inputActor=0L;}
+            if(!Valid||!body)return;if(!view.IsOwner()){if(parked)SetParking(false);wasOwner=false;return;}if(!wasOwner){power=Mathf.Clamp01(view.GetZDO().GetFloat(PowerKey));pitchAngle=view.GetZDO().GetFloat(PitchKey);hoverPoint=view.GetZDO().GetVec3("cg_hover_point_v1",transform.position);hoverLocked=view.GetZDO().GetBool("cg_hover_lock_v1");wasOwner=true;body.constraints=RigidbodyConstraints.None;body.WakeUp();rotorSpin=EngineOn?1:0;heading=body.rotation.eulerAngles.y;speed=view.GetZDO().GetFloat(SpeedKey);if(!FlightRules.Finite(speed))speed=0f;speed=Mathf.Clamp(speed,-FlightRules.ReverseLimit,GyroPlugin.Instance.ForwardLimit);lease[0]=lease[1]=Time.time;inputAt=0f;inputSequence=-1;inputActor=0L;}
             if(body.isKinematic)return;GyroPlugin cfg=GyroPlugin.Instance;if(!cfg)return;float dt=Time.fixedDeltaTime;bool water=FloatOnWater();bool ground=GroundCheck()||water;bool engine=EngineOn;bool validInput=Occupant(0)!=0&&FlightRules.Fresh(Time.time,inputAt);int adjust=validInput?(command.x>.5f?1:command.x<-.5f?-1:0):0;power=FlightRules.Throttle(power,adjust,validInput,dt,cfg.ThrottleUpRate.Value,cfg.ThrottleDownRate.Value);engine=power>0f;if(engine!=EngineOn){view.GetZDO().Set(EngineKey,engine);if(!engine)view.GetZDO().Set(LightsKey,false);}
             if(!engine&&HoverOn)view.GetZDO().Set(HoverKey,false);
             bool hover=HoverOn;UpdateParking(water,engine,hover);
@@ -261,7 +261,7 @@ namespace CoreGyro
                 // Mass is 600 plus half the cargo weight, and the cargo share is capped at 600.
                 // For example, 400 weight of cargo gives a mass of 800, and anything from 1200 up
                 // gives 1200.
-                if(cargo&&cargo.GetInventory()!=null)body.mass=600f+Mathf.Clamp(cargo.GetInventory().GetTotalWeight()*.5f,0f,600f);
+                if(cargo&&cargo.GetInventory()!=null)body.mass=FlightRules.EmptyMass+Mathf.Clamp(cargo.GetInventory().GetTotalWeight()*.5f,0f,600f);
             }
         }
         private void Update()
