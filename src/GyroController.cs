@@ -44,7 +44,7 @@ namespace CoreGyro
         private Vector3 command;
         private float pendingUntil;
         private bool wasOwner;
-        internal void Configure(Transform r,Transform p,Light[] lights,AudioSource audio,GyroSeat[]crew,Transform[]wheelParts,Transform controlStick){rotor=r;pusher=p;surveyLights=lights;sound=audio;seats=crew;wheels=wheelParts;stick=controlStick;}
+        internal void Configure(Transform mainRotor,Transform rearPropeller,Light[] lights,AudioSource audio,GyroSeat[]crew,Transform[]wheelParts,Transform controlStick){rotor=mainRotor;pusher=rearPropeller;surveyLights=lights;sound=audio;seats=crew;wheels=wheelParts;stick=controlStick;}
         private void Awake()
         {
             view=GetComponent<ZNetView>();body=GetComponent<Rigidbody>();cargo=GetComponent<Container>();heading=transform.eulerAngles.y;
@@ -240,7 +240,7 @@ namespace CoreGyro
             if(!hover&&rotorReady&&(!ground||targetVertical>0f)){if(transform.position.y>500f)targetVertical=Mathf.Min(0f,targetVertical);float weightSupport=-Physics.gravity.y+Mathf.Clamp((targetVertical-vel.y)*3f,-8f,8f);body.AddForce(Vector3.up*weightSupport,ForceMode.Acceleration);}
             // In the air, bank produces sideways acceleration and turn rate. On the ground,
             // steering drives yaw at 55% rate, and only while the engine runs.
-            float bank=Mathf.DeltaAngle(0f,body.rotation.eulerAngles.z);float wind=engine&&rotorReady&&!ground&&!hover?FlightRules.BankAcceleration(bank,Physics.gravity.y):0f;if(wind!=0f)body.AddForce(Vector3.ProjectOnPlane(transform.right,Vector3.up).normalized*wind,ForceMode.Acceleration);float yaw=FlightRules.CombinedYaw(!ground&&!hover&&rotorReady?FlightRules.BankYaw(wind,horizontal.magnitude):steer*cfg.YawRate.Value,rudder,cfg.RudderRate.Value);if(engine||!ground)heading+=yaw*dt*(ground?.55f:1f);
+            float bank=Mathf.DeltaAngle(0f,body.rotation.eulerAngles.z);float lateralAcceleration=engine&&rotorReady&&!ground&&!hover?FlightRules.BankAcceleration(bank,Physics.gravity.y):0f;if(lateralAcceleration!=0f)body.AddForce(Vector3.ProjectOnPlane(transform.right,Vector3.up).normalized*lateralAcceleration,ForceMode.Acceleration);float yaw=FlightRules.CombinedYaw(!ground&&!hover&&rotorReady?FlightRules.BankYaw(lateralAcceleration,horizontal.magnitude):steer*cfg.YawRate.Value,rudder,cfg.RudderRate.Value);if(engine||!ground)heading+=yaw*dt*(ground?.55f:1f);
             // Going through a quaternion delta, and folding angles above 180°, makes the torque
             // take the short way round to the target attitude.
             float targetBank=hover?0f:FlightRules.Bank(steer,forwardSpeed,ground,cfg.BankAngle.Value);Quaternion target=Quaternion.Euler(-pitchAngle,heading,targetBank);Quaternion delta=target*Quaternion.Inverse(body.rotation);delta.ToAngleAxis(out float angle,out Vector3 axis);if(angle>180f)angle-=360f;

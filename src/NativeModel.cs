@@ -365,19 +365,19 @@ namespace CoreGyro
             {
                 // Curved bow: long flowing edges into the nose rather than a
                 // straight vertical front frame.
-                P low = new P(side * .9f, 1.18f, .88f);
-                P side2 = new P(side * .72f, 1.18f, 1.12f);
-                P side3 = new P(side * .32f, 1.18f, 1.35f);
-                P center = new P(0f, 1.18f, 1.4f);
-                Link(parts, "Swept front rail", low, side2, .075f);
-                Link(parts, "Swept front rail", side2, side3, .075f);
-                Link(parts, "Swept front rail", side3, center, .075f);
+                P first = new P(side * .9f, 1.18f, .88f);
+                P second = new P(side * .72f, 1.18f, 1.12f);
+                P third = new P(side * .32f, 1.18f, 1.35f);
+                P tip = new P(0f, 1.18f, 1.4f);
+                Link(parts, "Swept front rail", first, second, .075f);
+                Link(parts, "Swept front rail", second, third, .075f);
+                Link(parts, "Swept front rail", third, tip, .075f);
                 Link(parts, "Bow diagonal strut", new P(side * .8f, .7f, .89f),
-                    side3, .06f);
+                    third, .06f);
                 Link(parts, "Nose copper trim", new P(side * .8f, .64f, .88f),
                     new P(0f, .64f, 1.4f), .045f, "Copper", "model");
                 parts.Add(new NativePart("Bow copper joint", "Copper", "model",
-                    side3, new P(.1f, .09f, .1f), new P(0f, side * 25f, 0f)));
+                    third, new P(.1f, .09f, .1f), new P(0f, side * 25f, 0f)));
             }
             Link(parts, "Front central upright", new P(0f, .66f, 1.4f),
                 new P(0f, 1.18f, 1.4f), .065f);
@@ -547,14 +547,14 @@ namespace CoreGyro
 
         private static Material[] Styled(Material[] source, string tone)
         {
-            Material[] sleeve = new Material[source.Length];
+            Material[] styled = new Material[source.Length];
             for (int i = 0; i < source.Length; i++)
             {
                 Material material = source[i];
                 // Null slots are copied through so each index still lines up with its submesh.
                 if (!material)
                 {
-                    sleeve[i] = material;
+                    styled[i] = material;
                     continue;
                 }
                 // The cache is keyed by source material instance and tone. Each native material is
@@ -582,9 +582,9 @@ namespace CoreGyro
                     }
                     Materials[key] = tinted;
                 }
-                sleeve[i] = tinted;
+                styled[i] = tinted;
             }
-            return sleeve;
+            return styled;
         }
 
         internal static GameObject Build(GameObject root,
